@@ -1,0 +1,25 @@
+using System;
+using Acesso.Library.AcessosLinksServicos;
+using Csla;
+using Csla.Data;
+using OtimizaCsla;
+using OtimizaCoreSF;
+
+namespace Acesso.Library.AcessosLinksServicos
+{
+    public class Enums
+    {
+        public static ProdutoEnum GetProdutoEnum(string produtoDescricao)
+        {
+            try
+            {
+                ProdutoEnum produtoEnum = (ProdutoEnum)Enum.Parse(typeof(ProdutoEnum), produtoDescricao, true);
+                return produtoEnum;
+            }
+            catch
+            {
+                return ProdutoEnum.NI;
+            }
+        }
+    }
+}
