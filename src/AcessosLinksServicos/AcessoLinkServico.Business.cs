@@ -6,7 +6,6 @@ using CoreLibrary;
 using Csla;
 using Csla.Core;
 using Csla.Data;
-using Csla.Security;
 using Csla.Validation;
 using OtimizaCoreSF;
 using OWSSDK;

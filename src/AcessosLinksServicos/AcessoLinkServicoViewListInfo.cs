@@ -5,7 +5,6 @@ using Csla.Core;
 using System.Data.SqlClient;
 using Csla;
 using Csla.Data;
-using OWS;
 using Acesso.Library.AcessosLinksServicos;
 using OtimizaCoreSF;
 
