@@ -427,7 +427,7 @@ namespace Acesso.Library.AcessosLinks
 
                 try
                 {
-                    cm.ExecuteNonQuery();
+                    criteria.RowCount = cm.ExecuteNonQuery();
                 }
                 catch (SqlException ex)
                 {

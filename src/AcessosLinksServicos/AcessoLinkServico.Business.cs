@@ -457,7 +457,7 @@ namespace Acesso.Library.AcessosLinksServicos
 			cm.Parameters.AddWithValue("@AcessoLinkId", _acessoLinkId);
 			cm.Parameters.AddWithValue("@Servico", _servico);
 			cm.Parameters.AddWithValue("@Aplicacao", _aplicacao);
-			cm.Parameters.AddWithValue("@Produto", _produto);
+			cm.Parameters.AddWithValue("@Produto", _produto.ToString());
 		
 			#endregion
 		}
@@ -517,7 +517,7 @@ namespace Acesso.Library.AcessosLinksServicos
 			cm.Parameters.AddWithValue("@AcessoLinkId", _acessoLinkId);
 			cm.Parameters.AddWithValue("@Servico", _servico);
 			cm.Parameters.AddWithValue("@Aplicacao", _aplicacao);
-            cm.Parameters.AddWithValue("@Produto", _produto);
+            cm.Parameters.AddWithValue("@Produto", _produto.ToString());
 		
 			#endregion
 		}
@@ -557,7 +557,7 @@ namespace Acesso.Library.AcessosLinksServicos
 				cm.Parameters.AddWithValue("@Id", criteria.Id);
 				try
 				{
-					cm.ExecuteNonQuery();
+					criteria.RowCount = cm.ExecuteNonQuery();
 
 				}
 				catch (SqlException ex)

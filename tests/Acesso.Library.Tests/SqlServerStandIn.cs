@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using Acesso.Library.AcessosLinks;
+using Acesso.Library.AcessosLinksServicos;
+using OtimizaCoreSF;
 using SqlServer;
+using Xunit;
 
 namespace Acesso.Library.Tests
 {
@@ -34,6 +37,26 @@ namespace Acesso.Library.Tests
             link.Dominio = Unique("dominio");
             link.Ativo = ativo;
             return link;
+        }
+
+        public static AcessoLink SavedLink(bool ativo = true)
+        {
+            AcessoLink link = NewLink(ativo);
+            Mensagem mensagem = AcessoLink.TrySave(ref link);
+            Assert.True(mensagem.Sucesso, mensagem.ToString());
+            return link;
+        }
+
+        public static AcessoLinkServico SavedService(Guid acessoLinkId, ProdutoEnum produto)
+        {
+            AcessoLinkServico servico = AcessoLinkServico.New();
+            servico.AcessoLinkId = acessoLinkId;
+            servico.Servico = Unique("Servico");
+            servico.Aplicacao = "Aplicacao";
+            servico.Produto = produto;
+            Mensagem mensagem = AcessoLinkServico.TrySave(ref servico);
+            Assert.True(mensagem.Sucesso, mensagem.ToString());
+            return servico;
         }
     }
 }
