@@ -18,6 +18,7 @@ namespace Csla
     public abstract class BusinessBase<T> : IFetchedObject where T : BusinessBase<T>
     {
         private readonly ValidationRules _validationRules;
+        private bool _deleted;
 
         protected BusinessBase()
         {
@@ -33,8 +34,6 @@ namespace Csla
         public bool IsNew { get; private set; } = true;
 
         public bool IsDirty { get; private set; } = true;
-
-        public bool IsDeleted { get; private set; }
 
         public bool IsValid
         {
@@ -77,7 +76,7 @@ namespace Csla
         {
             IsNew = true;
             IsDirty = true;
-            IsDeleted = false;
+            _deleted = false;
         }
 
         void IFetchedObject.MarkFetched()
@@ -87,7 +86,7 @@ namespace Csla
 
         public void Delete()
         {
-            IsDeleted = true;
+            _deleted = true;
             IsDirty = true;
         }
 
@@ -97,7 +96,7 @@ namespace Csla
 
         public virtual T Save()
         {
-            if (IsDeleted)
+            if (_deleted)
             {
                 DataPortal_DeleteSelf();
                 MarkNew();
