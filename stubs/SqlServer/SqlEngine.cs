@@ -125,6 +125,7 @@ namespace SqlServer
                     command.Parameters.AddWithValue(parameter.Key, Bind(parameter.Value));
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
+                    Func<SqlType[]> types = () => Enumerable.Range(0, reader.FieldCount).Select(i => TypeOf(reader.GetDataTypeName(i))).ToArray();
                     do
                     {
                         if (reader.FieldCount == 0)
@@ -132,13 +133,13 @@ namespace SqlServer
                         var result = new SqlResult
                         {
                             Names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray(),
-                            Types = Enumerable.Range(0, reader.FieldCount).Select(i => TypeOf(reader.GetDataTypeName(i))).ToArray()
+                            Types = types()
                         };
                         while (reader.Read())
                         {
                             // A column without a declared type (count(*), ROW_NUMBER()) takes its value's type.
                             if (result.Rows.Count == 0)
-                                result.Types = Enumerable.Range(0, reader.FieldCount).Select(i => TypeOf(reader.GetDataTypeName(i))).ToArray();
+                                result.Types = types();
                             var row = new object[reader.FieldCount];
                             reader.GetValues(row);
                             result.Rows.Add(row);
