@@ -257,8 +257,8 @@ namespace Acesso.Library.AcessosLinksServicos
                     queryString = string.Format("SELECT TOP {0} * FROM dbo.Acessos_LinksServicos_View WITH (NOLOCK) {1}{2}",
                         criteria.RowEnd, filter, sortOrder);
                 else
-                    queryString = string.Format("SELECT TOP {3} * FROM (SELECT ROW_NUMBER() OVER ({0}) AS Row, * FROM dbo.Acessos_LinksServicos_View WITH (NOLOCK) {1}) as Result WHERE Row >= {2} AND Row <= {3}",
-                        sortOrder, filter, criteria.RowStart, criteria.RowEnd);
+                    queryString = string.Format("SELECT TOP {3} * FROM (SELECT ROW_NUMBER() OVER ({0}) AS Row, * FROM dbo.Acessos_LinksServicos_View WITH (NOLOCK) {1}) as Result WHERE Row >= {2} AND Row <= {3} ORDER BY Row",
+                        sortOrder != string.Empty ? sortOrder : " ORDER BY Id", filter, criteria.RowStart, criteria.RowEnd);
             }
             else
                 queryString = string.Format("SELECT * FROM dbo.Acessos_LinksServicos_View WITH (NOLOCK) {0}{1}",

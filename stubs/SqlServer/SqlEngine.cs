@@ -66,6 +66,9 @@ namespace SqlServer
         public List<SqlResult> Execute(string sql, IDictionary<string, object> parameters)
         {
             sql = Translate(sql);
+            // SQL Server numbers rows only in a stated order; SQLite would take any.
+            if (Regex.IsMatch(sql, @"\bROW_NUMBER\s*\(\s*\)\s*OVER\s*\((?!\s*ORDER\s+BY\b)", IgnoreCase))
+                throw new SqlServerError(4112, "The function 'ROW_NUMBER' must have an OVER clause with ORDER BY.");
             lock (_db)
             {
                 // A procedure is kept by name; its one statement runs when it is called.

@@ -95,6 +95,7 @@ namespace Acesso.Library.Tests
             Assert.Equal(pp.Id, AcessoLinkServicoViewListInfo.GetId(filter + " AND Produto = 'PP'"));
             Assert.Equal(itl.Servico, AcessoLinkServicoViewListInfo.GetById(itl.Id).Single().Servico);
             Assert.Equal(2, AcessoLinkServicoViewListInfo.Get(filter, "Servico DESC", 1, 2).GetSortedList().Count);
+            Assert.Single(AcessoLinkServicoViewListInfo.Get(filter, string.Empty, 2, 2));
 
             Assert.True(AcessoLinkServicoViewListInfo.TryGetByAtivoProduto(ProdutoEnum.ITL, out list).Sucesso);
             Assert.Contains(list, s => s.Id == itl.Id);

@@ -133,6 +133,7 @@ namespace Acesso.Library.Tests
             Assert.Equal(new[] { prefixo + 3, prefixo + 2 }, list.Select(l => l.Nome));
             Assert.Equal(4, list.TotalRowCount);
             Assert.Equal(4, AcessoLinkViewListInfo.Get(filter, "Nome", 3, 6).TotalRowCount);
+            Assert.Equal(3, AcessoLinkViewListInfo.Get(filter, string.Empty, 2, 4).Count);
             Assert.Equal(new[] { prefixo + 1 }, AcessoLinkViewListInfo.Get(filter, "Nome", 1, 1).Select(l => l.Nome));
             Assert.Equal(4, AcessoLinkViewListInfo.Get(filter).GetSortedList().Count);
             Assert.False(list[0].IsNew || list[0].IsDirty);
