@@ -218,7 +218,7 @@ namespace Acesso.Library.AcessosLinks
                 }
                 catch (Exception ex)
                 {
-                    throw new DatabaseConnectionException(cn.SqlConnection as SqlConnection, ex);
+                    throw new DatabaseConnectionException(cn.SqlConnection, ex);
                 }
 
                 ExecuteFetch(cn, criteria);
@@ -287,7 +287,7 @@ namespace Acesso.Library.AcessosLinks
                 }
                 catch (Exception ex)
                 {
-                    throw new DatabaseConnectionException(cn.SqlConnection as SqlConnection, ex);
+                    throw new DatabaseConnectionException(cn.SqlConnection, ex);
                 }
 
                 ExecuteInsert(cn);
@@ -345,7 +345,7 @@ namespace Acesso.Library.AcessosLinks
                 }
                 catch (Exception ex)
                 {
-                    throw new DatabaseConnectionException(cn.SqlConnection as SqlConnection, ex);
+                    throw new DatabaseConnectionException(cn.SqlConnection, ex);
                 }
 
                 if (IsDirty)
@@ -410,7 +410,7 @@ namespace Acesso.Library.AcessosLinks
                 }
                 catch (Exception ex)
                 {
-                    throw new DatabaseConnectionException(cn.SqlConnection as SqlConnection, ex);
+                    throw new DatabaseConnectionException(cn.SqlConnection, ex);
                 }
 
                 ExecuteDelete(cn, criteria);
