@@ -501,7 +501,7 @@ namespace Acesso.Library.AcessosLinks
             }
             else if (ex.Message.Contains("FK_Acessos_LinksServicos_Acessos_Links"))
             {
-                throw new DatabaseValidationException(string.Format("O AcessoLink não pode ser excluido pois existe registro de AcessoLinkServico vinculado a ele."));
+                throw new DatabaseValidationException("O AcessoLink não pode ser excluido pois existe registro de AcessoLinkServico vinculado a ele.");
             }
             else if (ex.Number == 50000)
             {

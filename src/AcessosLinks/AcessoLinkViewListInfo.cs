@@ -30,8 +30,7 @@ namespace Acesso.Library.AcessosLinks
 
         public static AcessoLinkViewListInfo GetById(Guid id)
         {
-            string filterFormat = "Id = '{0}'";
-            string filter = FilterParser.Format(filterFormat, id.ToString());
+            string filter = FilterParser.Format("Id = '{0}'", id.ToString());
             return AcessoLinkViewListInfo.Get(filter);
         }
 

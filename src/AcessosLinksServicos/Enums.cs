@@ -13,8 +13,7 @@ namespace Acesso.Library.AcessosLinksServicos
         {
             try
             {
-                ProdutoEnum produtoEnum = (ProdutoEnum)Enum.Parse(typeof(ProdutoEnum), produtoDescricao, true);
-                return produtoEnum;
+                return (ProdutoEnum)Enum.Parse(typeof(ProdutoEnum), produtoDescricao, true);
             }
             catch
             {
