@@ -89,8 +89,8 @@ namespace Acesso.Library.AcessosLinksServicos
 
         public static AcessoLinkServicoViewListInfo GetById(Guid id)
         {
-            string criteria = FilterParser.Format("Id = '{0}'", id.ToString());
-            return AcessoLinkServicoViewListInfo.Get(criteria);
+            string filter = FilterParser.Format("Id = '{0}'", id.ToString());
+            return AcessoLinkServicoViewListInfo.Get(filter);
         }
 
         public static Guid GetId(string filter)
@@ -136,9 +136,9 @@ namespace Acesso.Library.AcessosLinksServicos
                         command.CommandType = System.Data.CommandType.Text;
                         command.CommandText = queryString;
 
-                        object obj = command.ExecuteScalar();
+                        object id = command.ExecuteScalar();
 
-                        if (obj != null) _id = (Guid)obj;
+                        if (id != null) _id = (Guid)id;
                     }
                 }
                 #endregion
@@ -189,9 +189,9 @@ namespace Acesso.Library.AcessosLinksServicos
                         command.CommandType = System.Data.CommandType.Text;
                         command.CommandText = queryString;
 
-                        object obj = command.ExecuteScalar();
+                        object count = command.ExecuteScalar();
 
-                        if (obj != null) _count = (int)obj;
+                        if (count != null) _count = (int)count;
                     }
                 }
                 #endregion
