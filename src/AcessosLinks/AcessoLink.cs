@@ -3,7 +3,6 @@ using Csla;
 using Csla.Data;
 using System.Data.SqlClient;
 using System.Data;
-using OtimizaCsla;
 using Csla.Validation;
 using CoreLibrary;
 using OWSSDK;

@@ -1,10 +1,8 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Data.SqlTypes;
 using CoreLibrary;
 using Csla;
-using Csla.Core;
 using Csla.Data;
 using Csla.Validation;
 using OtimizaCoreSF;

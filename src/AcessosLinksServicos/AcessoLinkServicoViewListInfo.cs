@@ -5,7 +5,6 @@ using Csla.Core;
 using System.Data.SqlClient;
 using Csla;
 using Csla.Data;
-using Acesso.Library.AcessosLinksServicos;
 using OtimizaCoreSF;
 
 namespace Acesso.Library.AcessosLinksServicos

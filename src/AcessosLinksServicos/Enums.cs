@@ -1,9 +1,4 @@
 using System;
-using Acesso.Library.AcessosLinksServicos;
-using Csla;
-using Csla.Data;
-using OtimizaCsla;
-using OtimizaCoreSF;
 
 namespace Acesso.Library.AcessosLinksServicos
 {
